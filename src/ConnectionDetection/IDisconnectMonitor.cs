@@ -1,0 +1,9 @@
+using System;
+using System.Reactive;
+
+namespace Fenlario.NET.Sdk.ConnectionDetection;
+
+internal interface IDisconnectMonitor
+{
+    IObservable<Unit> OnDisconnect { get; }
+}
