@@ -30,7 +30,6 @@ catch (Exception e)
 {
     Console.WriteLine($"Reboot in a call: {e.GetType().Name}: {e.Message}");
 }
-Console.WriteLine($"Transport log written to {Path.Combine(AppContext.BaseDirectory, "transport.log")}");
 
 class ConsoleLogger : ILogger
 {
