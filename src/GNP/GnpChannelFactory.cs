@@ -10,12 +10,12 @@ internal class GnpChannelFactory : IGnpChannelFactory
 {
     private readonly GnpConfiguration configuration;
     private readonly ILogger logger;
-    private readonly NET.Sdk.Comm.ITransport transport;
+    private readonly ITransport transport;
 
     public GnpChannelFactory(
         GnpConfiguration configuration,
         ILogger logger,
-        NET.Sdk.Comm.ITransport transport)
+        ITransport transport)
     {
         this.configuration = configuration;
         this.logger = logger;
