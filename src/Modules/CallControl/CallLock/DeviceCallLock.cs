@@ -43,7 +43,7 @@ internal class DeviceCallLock : IDeviceCallLock
         var currentConnections = device.CurrentConnections;
         var allAcquiredLocks = new HashSet<string>();
 
-        var currentLocks = Observable.Defer(() =>
+        var takenLocks = Observable.Defer(() =>
             currentConnections
                 .ToObservable()
                 .SelectMany(connection => TakeSingleCallLock(connection)
@@ -56,14 +56,14 @@ internal class DeviceCallLock : IDeviceCallLock
 
         // TakeLast(1) waits until every connection has answered before deciding; with no
         // connections nothing is emitted.
-        var acquisitionRes = currentLocks
+        var acquisitionRes = takenLocks
             .TakeLast(1)
             .Select(_ =>
              {
                  //Remove fake locks
                  allAcquiredLocks.RemoveWhere(id => string.IsNullOrEmpty(id));
 
-                 this.currentLocks.OnNext(allAcquiredLocks);
+                 currentLocks.OnNext(allAcquiredLocks);
 
                  // Any missing lock rolls back the ones already taken, e.g. 2 of 3 acquired
                  // releases both and reports false.
@@ -120,7 +120,7 @@ internal class DeviceCallLock : IDeviceCallLock
                     .Select(singleLock =>
                     {
                         currentLocks.Value.Add(singleLock);
-                        this.currentLocks.OnNext(currentLocks.Value);
+                        currentLocks.OnNext(currentLocks.Value);
                         return Observable.Return(Unit.Default);
                     })
 
@@ -155,20 +155,20 @@ internal class DeviceCallLock : IDeviceCallLock
         lockReleaseEvent.OnNext(Unit.Default);
 
         var allLocks = currentLocks.Value.ToList();
-        allLocks.ForEach(connection =>
+        allLocks.ForEach(transportId =>
         {
-            ReleaseSingleCallLock(connection);
+            ReleaseSingleCallLock(transportId);
         });
 
         currentLocks.Value.Clear();
-        this.currentLocks.OnNext(currentLocks.Value);
+        currentLocks.OnNext(currentLocks.Value);
     }
 
     private void ReleaseSingleCallLock(string transportId)
     {
         connectionCallLock.ReleaseCallLock(transportId);
         currentLocks.Value.Remove(transportId);
-        this.currentLocks.OnNext(currentLocks.Value);
+        currentLocks.OnNext(currentLocks.Value);
 
         // Releasing the last lock, or losing every connection, ends the held state.
         if (currentLocks.Value.Count == 0 || device.CurrentConnections.Count == 0)
