@@ -15,8 +15,8 @@ using Fenlario.NET.Sdk.ToolsAndHelpers;
 namespace Fenlario.NET.Sdk;
 
 /// <summary>
-/// The SDK's start: turns the DeviceConnector's connection events into devices, each connection with
-/// its GNP channel, each device with its call lock.
+/// The SDK's entry point: turns the DeviceConnector's connection events into devices, each
+/// connection with its GNP channel, each device with its call lock.
 /// </summary>
 public sealed class FenlarioSdk : IDisposable
 {

@@ -109,7 +109,7 @@ internal sealed class LoggingTransport : ITransport
     private JsonNode GetJsonMessage<T>(T message)
     {
         //this is done by the DeviceConnector, and we don't have access to the models. We just need to log the raw stuff anyway.
-        var messageJson = JsonSerializer.Serialize(message, message!.GetType()!, JsonOptions);
+        var messageJson = JsonSerializer.Serialize(message, message!.GetType(), JsonOptions);
         return JsonNode.Parse(messageJson)!;
     }
 
